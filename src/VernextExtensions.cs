@@ -80,6 +80,8 @@ namespace Ixvidor.Updater.Vernext;
     // TryAdd keeps any UpdateOptions already registered; the factory below uses reference equality
     // to tell that case apart from these defaults.
     services.TryAddSingleton(defaults);
+    // The default executor, kept only when the application registered none of its own.
+    services.TryAddSingleton<IUpdateExecutor>(provider => new VernextApplicationExecutor(provider.GetRequiredService<UpdateOptions>()));
     // The feed path returns early, so no checker factory is registered from this method.
     if (legacyFeed != null) { services.AddVernext(legacyFeed.Address, null); return; }
     services.TryAddSingleton<IUpdateChecker>(provider => {

@@ -29,9 +29,10 @@ public sealed class VernextUpdaterModule : Ixvidor.Core.IxvidorModule
         Ixvidor.Updater.Internal.UpdaterRegistration.AddBackend(context.Services, services =>
         {
             var executor = services.GetRequiredService<IUpdateExecutor>();
-            // Executors other than the directory executor leave installs allowed without taking
-            // any lock.
-            var installable = true;
+            // The default executor took its lock when it was built and allows installs only when
+            // it can install; other executors, except the directory executor, leave installs
+            // allowed without taking any lock.
+            var installable = (executor as VernextApplicationExecutor)?.CanInstall ?? true;
             if (executor is global::Vernext.Directory.DirectoryUpdateExecutor directoryExecutor)
             {
                 var installationLease = directoryExecutor.AcquireCurrentApplicationLock();
