@@ -204,7 +204,8 @@ public sealed class UpdateManager(IUpdateChecker checker, IUpdateExecutor execut
                 {
                     await file.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
                     hash.AppendData(buffer, 0, read);
-                    progress?.Report(new(UpdateProgressStage.DownloadingPackage, completed += read, release.PackageSize));
+                    completed += read;
+                    progress?.Report(new(UpdateProgressStage.DownloadingPackage, completed, release.PackageSize));
                 }
                 if (completed != release.PackageSize
                     || !Convert.ToHexString(hash.GetHashAndReset()).Equals(release.Sha256, StringComparison.OrdinalIgnoreCase))

@@ -26,15 +26,16 @@ sealed class Feed : IAsyncDisposable
     public Uri Address => new(_server.Urls.First() + "/");
 
     // Writes releases.json from (version, channel, minimum) entries, each with a zip package
-    // holding one file, and signs the feed when a key is given.
+    // holding app.txt and settings.txt, and signs the feed when a key is given.
     public void Write(ECDsa? key, params (string Version, string Channel, string? Minimum)[] releases)
     {
         var entries = releases.Select(release =>
         {
             var package = Path.Combine(Folder, $"app-{release.Version}.zip");
             using (var zip = ZipFile.Open(package, ZipArchiveMode.Create))
-            using (var writer = new StreamWriter(zip.CreateEntry("app.txt").Open()))
-                writer.Write(release.Version);
+                foreach (var name in new[] { "app.txt", "settings.txt" })
+                    using (var writer = new StreamWriter(zip.CreateEntry(name).Open()))
+                        writer.Write(release.Version);
             var bytes = File.ReadAllBytes(package);
             return new
             {
