@@ -47,7 +47,7 @@ internal sealed class VernextBackend : IUpdateBackend
   public string? CurrentVersion => _manager?.CurrentVersion;
 
   public async Task<UpdateCheckResult> CheckAsync(CancellationToken cancellationToken) {
-    global::Vernext.UpdateCheckResult result = await _manager!.CheckForUpdatesAsync(cancellationToken)!;
+    global::Vernext.UpdateCheckResult result = await _manager!.CheckForUpdatesAsync(cancellationToken);
     // The manager's own version and the version the result reports must compare equal; any
     // difference throws before anything is converted.
     if (UpdateVersion.Compare(_manager.CurrentVersion!, result.CurrentVersion) != 0)
