@@ -37,10 +37,10 @@ sealed class VernextApplicationExecutor : IUpdateExecutor
                 "The default Vernext executor updates the current application only. Register an IUpdateExecutor for a different target.",
                 nameof(options));
         }
-        var manifest = Path.Combine(
+        var marker = Path.Combine(
             bundle is null ? root : Path.Combine(root, "Contents", "Resources"),
             "ixvidor-vernext.deployment");
-        if (!File.Exists(manifest))
+        if (!File.Exists(marker))
         {
             return;
         }
